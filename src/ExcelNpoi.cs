@@ -9,7 +9,7 @@ using NPOI.XSSF.UserModel;
 
 namespace ExcelIntegration
 {
-    class ExcelNpoiBase 
+    public class ExcelNpoiBase 
     {
         public ExcelNpoiBase() { }
 
@@ -25,7 +25,7 @@ namespace ExcelIntegration
             fi.Delete();
         }
     }
-    class ExcelNpoi : ExcelNpoiBase
+    public class ExcelNpoi : ExcelNpoiBase
     {
         public ExcelNpoi() { }
 
@@ -71,9 +71,7 @@ namespace ExcelIntegration
                 IRow row = sheet.GetRow(i);
                 if (row != null)
                 {
-                    // LastCellNum is already one past the last cell index, so "<=" reads one extra
-                    // index, which always adds a trailing "" to every row read.
-                    for (int j = 0; j <= row.LastCellNum; j++)
+                    for (int j = 0; j < row.LastCellNum; j++)
                     {
                         string cellData = string.Empty;
                         ICell cell = sheet.GetRow(i).GetCell(j);
@@ -125,7 +123,7 @@ namespace ExcelIntegration
                 IRow row = sheet.GetRow(i);
                 if (row != null)
                 {
-                    for (int j = 0; j <= row.LastCellNum; j++)
+                    for (int j = 0; j < row.LastCellNum; j++)
                     {
                         string cellData = string.Empty;
                         ICell cell = sheet.GetRow(i).GetCell(j);
@@ -171,10 +169,10 @@ namespace ExcelIntegration
                     // LastCellNum is one past the last index and is -1 for a row with no cells; a
                     // row whose cells end before the start column is dropped, not added as an
                     // empty list.
-                    if (row.LastCellNum < minColNum) //最右列より開始値が大きかったら項目なし
+                    if (row.LastCellNum <= minColNum) //最右列より開始値が大きかったら項目なし
                         continue;
-                    else if (row.LastCellNum < maxColNum) //最右項目よりも値指定が大きかったら最右項目を取得
-                        lastColNum = row.LastCellNum;
+                    else if (row.LastCellNum <= maxColNum) //最右項目よりも値指定が大きかったら最右項目を取得
+                        lastColNum = row.LastCellNum - 1;
 
                     // A row that stops partway through the range gives a shorter list, so rows of
                     // the result can differ in length.
@@ -258,7 +256,7 @@ namespace ExcelIntegration
                     // from a plain number.
                     if (DateUtil.IsCellDateFormatted(cell))
                     {
-                        DateTime date = cell.DateCellValue;
+                        DateTime date = cell.DateCellValue.Value;
                         cellValue = date.ToString("yyyy/MM/dd HH:mm:ss");
                     }
                     else
@@ -282,7 +280,7 @@ namespace ExcelIntegration
                         case CellType.Numeric:
                             if (DateUtil.IsCellDateFormatted(cell))
                             {
-                                DateTime date = cell.DateCellValue;
+                                DateTime date = cell.DateCellValue.Value;
                                 cellValue = date.ToString("yyyy/MM/dd HH:mm:ss");
                             }
                             else
@@ -354,9 +352,7 @@ namespace ExcelIntegration
                 }
                 rowNum++;
             }
-            // GetTempFileName creates an empty file, and the path with ".xlsx" appended is a
-            // second file; the caller receives and owns only the second one.
-            string path = Path.GetTempFileName() + ".xlsx";
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".xlsx");
             using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
             {
                 wb.Write(fs);
@@ -408,7 +404,7 @@ namespace ExcelIntegration
                 }
                 rowNum++;
             }
-            string path = Path.GetTempFileName() + ".xlsx";
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".xlsx");
             using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
             {
                 wb.Write(fs);
