@@ -256,15 +256,13 @@ namespace ExcelIntegration
                     // from a plain number.
                     if (DateUtil.IsCellDateFormatted(cell))
                     {
-                        DateTime date = cell.DateCellValue.Value;
-                        cellValue = date.ToString("yyyy/MM/dd HH:mm:ss");
+                        cellValue = cell.DateCellValue.Value.ToString("yyyy/MM/dd HH:mm:ss");
                     }
                     else
                     {
-                        double tmp = cell.NumericCellValue;
                         // Plain numbers use the current culture's default formatting, so the
                         // decimal separator depends on the machine.
-                        cellValue = tmp.ToString();
+                        cellValue = cell.NumericCellValue.ToString();
                     }
                     break;
                 case CellType.String:
@@ -280,14 +278,11 @@ namespace ExcelIntegration
                         case CellType.Numeric:
                             if (DateUtil.IsCellDateFormatted(cell))
                             {
-                                DateTime date = cell.DateCellValue.Value;
-                                cellValue = date.ToString("yyyy/MM/dd HH:mm:ss");
+                                cellValue = cell.DateCellValue.Value.ToString("yyyy/MM/dd HH:mm:ss");
                             }
                             else
                             {
-                                double tmp = cell.NumericCellValue;
-
-                                cellValue = tmp.ToString();
+                                cellValue = cell.NumericCellValue.ToString();
                             }
                             break;
                         case CellType.String:
@@ -297,13 +292,11 @@ namespace ExcelIntegration
                         case CellType.Blank:
                             break;
                         case CellType.Boolean:
-                            bool boolValue = cell.BooleanCellValue;
-                            cellValue = boolValue.ToString();	// "True"または"False" が出力される
+                            cellValue = cell.BooleanCellValue.ToString();	// "True"または"False" が出力される
                             break;
                         case CellType.Error:
-                            byte errorValue = cell.ErrorCellValue;
                             // This is the raw error code byte, not the text shown in Excel.
-                            cellValue = errorValue.ToString();	// 内部値が出力される ★
+                            cellValue = cell.ErrorCellValue.ToString();	// 内部値が出力される ★
                             break;
                     }
                     break;
@@ -313,12 +306,10 @@ namespace ExcelIntegration
                     cellValue = cell.ToString();
                     break;
                 case CellType.Boolean:
-                    bool boolCellValue = cell.BooleanCellValue;
-                    cellValue = boolCellValue.ToString();	// "True"または"False" が出力される
+                    cellValue = cell.BooleanCellValue.ToString();	// "True"または"False" が出力される
                     break;
                 case CellType.Error:
-                    byte errorType = cell.ErrorCellValue;
-                    cellValue = errorType.ToString();	// 内部値が出力される ★
+                    cellValue = cell.ErrorCellValue.ToString();	// 内部値が出力される ★
                     break;
             }
             return cellValue;
